@@ -212,7 +212,7 @@ namespace UCHClasses
             }
         }
 
-        internal static void SendEffect(EffectKind kind, int source, int target, Vector2 v, float f)
+        internal static void SendEffect(EffectKind kind, int source, int target = 0, Vector2 v = default(Vector2), float f = 0f)
         {
             ClassMsg m = new ClassMsg();
             m.Kind = (int)kind;

@@ -81,7 +81,7 @@ namespace UCHClasses
 
         private void OnDestroy()
         {
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(Guid);
         }
 
         internal static void LogVerbose(string msg)

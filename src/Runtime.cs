@@ -227,7 +227,7 @@ namespace UCHClasses
 		}
 
 		// One sprite on a player, for as long as the effect runs. Only shown where the art exists.
-		internal static void ShowAttached(int number, string artName, Vector3 offset, float size, float seconds, bool flip)
+		internal static void ShowAttached(int number, string artName, Vector3 offset, float size, float seconds, bool flip = false)
 		{
 			Character c = Classes.Find(number);
 			if (c == null || Visuals.Art(artName) == null) return;
