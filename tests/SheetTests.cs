@@ -12,7 +12,7 @@ namespace UCHClasses.Tests
         public void LobbySheet_OpensPicksWithMouseAndPadDescribesListsAndCloses()
         {
             string output = new World().Run(Players + "key F6;;screen;;" + World.Pick(ClassId.Sprinter)
-                + "pad 2 jump;;frames 1;;screen;;mouse 468 782;;frames 1;;click;;frames 1;;screen;;key F6;;frames 1;;key F6;;frames 1;;screen");
+                + "pad 2 jump;;frames 1;;screen;;mouse 468 782;;frames 1;;click;;frames 1;;screen;;key F6;;screen;;key F6;;frames 1;;screen");
             string[] frames = output.Split("gl ");
             Assert.Contains("\"CLASSES\"", frames[0]);
             Assert.Contains("\"Chicken: No class\"", frames[0]);
