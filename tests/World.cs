@@ -59,6 +59,15 @@ namespace UCHClasses.Tests
 
         internal string Run(string script) { return Finish(Start(script)); }
 
+        internal const string ThreeLocals = "player 1 local keyboard chicken A;;player 2 local pad horse B;;player 3 local pad sheep C;;";
+
+        /// <summary>Three local players with the given saved classes, in a match that is in PLAY.</summary>
+        internal static string Play(string classes, string script, string config = "")
+        {
+            World world = new World("[General];;SelectAtStart = false;;SavedClasses = " + classes + ";;" + config);
+            return world.Run(ThreeLocals + "match;;frames 3;;phase PLAY;;frames 3;;" + script);
+        }
+
         /// <summary>Moves the mouse onto the class's cell of the sheet and clicks it.</summary>
         internal static string Pick(ClassId id)
         {
