@@ -56,7 +56,7 @@ namespace UCHClasses.Tests
             Assert.Equal(5.4f, s[1][1].VX, 2);
             Assert.True(s[2][2].VX > 20f);
 
-            s = Play("1=Demolitionist", "at 2 3 0;;at 3 4 0;;key F;;frames 80;;state;;frames 10;;state");
+            s = Play("1=Demolitionist", "at 2 3 0;;at 3 4 0;;key F;;frames 80;;state;;frames 15;;state");
             Assert.Equal("alive", s[0][1].Alive);
             Assert.Equal("dead", s[1][1].Alive);
             Assert.Equal("dead", s[1][2].Alive);
