@@ -166,7 +166,7 @@ internal static class Program
         switch (kind)
         {
             case "punch":
-                Place(Placeable.Create<Placeable>("Punching Block", at + new Vector2(0.9f, 0.9f), new Vector2(0.6f, 1.6f), false), owner);
+                Place(Placeable.Create<Placeable>("Punching Block", at + new Vector2(0.6f, 0.9f), new Vector2(0.6f, 1.6f), false), owner);
                 AddTo<PunchingBlockHazard>();
                 break;
             case "plant":

@@ -59,6 +59,8 @@ namespace UCHClasses.Tests
 
         internal string Run(string script) { return Finish(Start(script)); }
 
+        internal const string NextRound = "phase RESULTS;;frames 1;;phase PICK;;frames 1;;phase PLAY;;frames 1;;";
+
         internal const string ThreeLocals = "player 1 local keyboard chicken A;;player 2 local pad horse B;;player 3 local pad sheep C;;";
 
         /// <summary>Three local players with the given saved classes, in a match that is in PLAY.</summary>
