@@ -403,6 +403,9 @@ public class Coin : Placeable
     public static readonly List<Coin> AllCoins = new List<Coin>();
 
     private Character carrier;
+    // Who dropped the coin can't take it again for a second.
+    private Character dropper;
+    private float dropperWaits;
     public Character Carrier { get { return carrier; } }
     public NetworkIdentity NetSurrogate;
 
@@ -423,13 +426,15 @@ public class Coin : Placeable
     private void OnTriggerEnter2D(Collider2D c)
     {
         Character by = c.GetComponentInParent<Character>();
-        if (by == null || carrier != null || by.Dead || by.Success) return;
+        if (by == null || carrier != null || by.Dead || by.Success || (by == dropper && Time.time < dropperWaits)) return;
         carrier = by;
         by.CoinsCollected++;
     }
 
     internal void Drop(Vector3 position)
     {
+        dropper = carrier;
+        dropperWaits = Time.time + 1f;
         carrier = null;
         transform.position = position;
     }

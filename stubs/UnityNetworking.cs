@@ -204,8 +204,13 @@ namespace UnityEngine.Networking
         public void Connect(string serverIp, int serverPort)
         {
             Dispatch.Start();
-            TcpClient socket = new TcpClient();
-            socket.Connect(serverIp, serverPort);
+            // The server may still be coming up: tries again for ten seconds.
+            TcpClient socket = null;
+            for (int tries = 100; socket == null; tries--)
+            {
+                try { socket = new TcpClient(serverIp, serverPort); }
+                catch (SocketException) { if (tries == 0) throw; Thread.Sleep(100); }
+            }
             socket.NoDelay = true;
             connection = new NetworkConnection { hostId = 0, socket = socket };
             connection.ReadLoop((conn, type, body) => Dispatch.Inbox.Enqueue(() =>

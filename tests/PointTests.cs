@@ -48,6 +48,15 @@ namespace UCHClasses.Tests
         }
 
         [Fact]
+        public void Trapper_TwoDeathsWithinHalfASecondCostOnePoint()
+        {
+            List<Dictionary<int, Player>> s = World.States(World.Play("1=Trapper", "kill 2 Saw 1;;kill 3 Saw 1;;frames 2;;" + World.NextRound
+                + "kill 1 Saw 1;;kill 1 Saw 1 force;;frames 2;;state;;frames 60;;kill 1 Saw 1 force;;frames 2;;state"));
+            Assert.Equal(1, s[0][1].Points);
+            Assert.Equal(0, s[1][1].Points);
+        }
+
+        [Fact]
         public void Gambler_WinsWhenTheBetFinishesFirst()
         {
             World world = new World("[General];;SelectAtStart = false");

@@ -70,6 +70,18 @@ namespace UCHClasses.Tests
             return world.Run(ThreeLocals + "match;;frames 3;;phase PLAY;;frames 3;;" + script);
         }
 
+        internal static int FreePort()
+        {
+            System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>A Steam lobby folder for the worlds of one test.</summary>
+        internal static string Lobby() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "uch-lobby-" + Guid.NewGuid().ToString("N"))).FullName; }
+
         /// <summary>Moves the mouse onto the class's cell of the sheet and clicks it.</summary>
         internal static string Pick(ClassId id)
         {
