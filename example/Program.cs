@@ -1,5 +1,5 @@
 // The start: plays the host's part. It loads the plug-in as BepInEx's chainloader does, keeps the
-// game folder's layout in the working directory (BepInEx/config/...) and runs the engine's frames
+// game folder's layout in the working directory (BepInEx/config, BepInEx/plugins) and runs the engine's frames
 // while it reads commands, one a line, from the script file given as its argument or from standard
 // input. README.md lists the commands.
 using System;
@@ -9,6 +9,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading;
 using BepInEx;
 using UnityEngine;
@@ -24,7 +25,10 @@ internal static class Program
     private static int Main(string[] args)
     {
         lobby = new GameObject("Lobby").AddComponent<LobbyManager>();
-        GameObject plugins = LoadPlugins(Path.Combine(AppContext.BaseDirectory, "UCHClasses.dll"));
+        // The plug-in sits in BepInEx/plugins, where its own art goes too.
+        string plugin = Path.Combine(Directory.CreateDirectory(Path.Combine("BepInEx", "plugins")).FullName, "UCHClasses.dll");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "UCHClasses.dll"), plugin, true);
+        GameObject plugins = LoadPlugins(plugin);
         TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
         string line;
         while ((line = input.ReadLine()) != null)
@@ -44,7 +48,8 @@ internal static class Program
     private static GameObject LoadPlugins(string path)
     {
         GameObject host = new GameObject("BepInEx_Manager");
-        foreach (Type t in Assembly.LoadFrom(path).GetTypes())
+        // A context of its own, so the plug-in is the file in BepInEx/plugins and not the build's copy.
+        foreach (Type t in new AssemblyLoadContext("BepInEx").LoadFromAssemblyPath(path).GetTypes())
             if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
                 host.AddComponent(t);
         return host;

@@ -75,7 +75,8 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style)
         {
             string font = style != null && style.font != null ? " font " + style.font.name : "";
-            Drawn.Add("label " + position + " \"" + text.Replace("\n", "\\n") + "\"" + (color.a < 1f || color.r < 1f ? " shadow" : "") + font);
+            string ink = style != null ? " " + style.normal.textColor : "";
+            Drawn.Add("label " + position + " \"" + text.Replace("\n", "\\n") + "\"" + (color.a < 1f || color.r < 1f ? " shadow" : "") + font + ink);
         }
 
         public static void DrawTexture(Rect position, Texture image)

@@ -18,9 +18,9 @@ namespace UCHClasses.Tests
             int port = World.FreePort();
             string lobby = World.Lobby();
             Process host = new World("[General];;SavedClasses = 1=Shover").Start("player 1 local keyboard chicken Host;;player 2 remote horse Client;;host " + port
-                + ";;frames 300;;key F6;;frames 1;;screen;;key F6;;match;;frames 120;;screen;;mouse 468 782;;frames 1;;click;;frames 5;;phase PLAY;;at 2 1.5 0;;frames 60;;key F;;frames 120;;state", lobby, "100", "Hoster");
+                + ";;frames 480;;key F6;;frames 1;;screen;;key F6;;match;;frames 180;;screen;;mouse 468 782;;frames 1;;click;;frames 5;;phase PLAY;;at 2 1.5 0;;frames 60;;key F;;frames 150;;state", lobby, "100", "Hoster");
             Process client = new World("[General];;SavedClasses = 1=SlowMo").Start("player 1 remote chicken Host;;player 2 local keyboard horse Client;;join " + port
-                + ";;frames 300;;key F6;;frames 1;;screen;;key F6;;match;;frames 30;;mouse 468 782;;frames 1;;click;;frames 60;;phase PLAY;;at 2 1.5 0;;frames 150;;state;;key F;;frames 30;;state;;frames 90", lobby, "200", "Joiner");
+                + ";;frames 480;;key F6;;frames 1;;screen;;key F6;;match;;frames 30;;mouse 468 782;;frames 1;;click;;frames 120;;phase PLAY;;at 2 1.5 0;;frames 150;;state;;key F;;frames 30;;state;;frames 150", lobby, "200", "Joiner");
             string hostOut = World.Finish(host), clientOut = World.Finish(client);
             foreach (string output in new[] { hostOut, clientOut })
             {
@@ -67,10 +67,10 @@ namespace UCHClasses.Tests
             int port = World.FreePort();
             string lobby = World.Lobby();
             Process host = new World().Start("player 1 local keyboard chicken Host;;player 2 remote horse Client;;host " + port
-                + ";;frames 300;;block 3 0.5 1 1 2;;state;;key F6;;" + World.Pick(ClassId.Wrecker) + "key F6;;block 5 0.5 1 1 2;;state;;"
+                + ";;frames 480;;block 3 0.5 1 1 2;;state;;key F6;;" + World.Pick(ClassId.Wrecker) + "key F6;;block 5 0.5 1 1 2;;state;;"
                 + "match;;frames 3;;state;;phase PLAY;;frames 2;;block 7 0.5 1 1 2;;state;;phase RESULTS;;frames 1;;phase PICK;;frames 1;;phase PLACE;;frames 1;;state", lobby, "100", "Hoster");
             Process client = new World("[General];;SavedClasses = 1=Stealth").Start("player 1 remote chicken Host;;player 2 local keyboard horse Client;;join " + port
-                + ";;frames 420;;block 3 0.5 1 1 2;;state", lobby, "200", "Joiner");
+                + ";;frames 720;;block 3 0.5 1 1 2;;state", lobby, "200", "Joiner");
             string hostOut = World.Finish(host), clientOut = World.Finish(client);
             string[] states = hostOut.Split("time ");
             Assert.Contains("piece 1 Block owner 2 shown no", states[1]);
