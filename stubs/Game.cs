@@ -795,14 +795,9 @@ namespace GameEvent
 
     public static class GameEventManager
     {
-        private static readonly List<Action<GameEventBase>> listeners = new List<Action<GameEventBase>>();
-
-        public static void AddListener(Action<GameEventBase> listener) { listeners.Add(listener); }
-
         public static void SendEvent(GameEventBase e)
         {
             Console.WriteLine("[Game] Event: " + e);
-            foreach (Action<GameEventBase> l in listeners.ToArray()) l(e);
         }
     }
 }

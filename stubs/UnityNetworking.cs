@@ -43,7 +43,6 @@ namespace UnityEngine.Networking
         private readonly BinaryWriter writer;
         public NetworkWriter() { writer = new BinaryWriter(stream); }
         public void Write(int value) { writer.Write(value); }
-        public void Write(short value) { writer.Write(value); }
         public void Write(float value) { writer.Write(value); }
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
     }
@@ -53,7 +52,6 @@ namespace UnityEngine.Networking
         private readonly BinaryReader reader;
         public NetworkReader(byte[] data) { reader = new BinaryReader(new MemoryStream(data)); }
         public int ReadInt32() { return reader.ReadInt32(); }
-        public short ReadInt16() { return reader.ReadInt16(); }
         public float ReadSingle() { return reader.ReadSingle(); }
     }
 
@@ -194,8 +192,6 @@ namespace UnityEngine.Networking
     {
         private readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
         private NetworkConnection connection;
-
-        public bool isConnected { get { return connection != null; } }
 
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) { handlers[msgType] = handler; }
 
