@@ -631,8 +631,8 @@ public class Modifiers
     public static Modifiers GetInstance() { return instance ?? (instance = new Modifiers()); }
 
     private float jumpSpeed = 16f, gameSpeed = 1f, projectileSpeed = 12f, characterScale = 1f;
-    private int maxAirJumps;
-    private bool wallJumpsDisabled;
+    private int maxAirJumps = 0;
+    private bool wallJumpsDisabled = false;
 
     public float JumpSpeed { get { return jumpSpeed; } }
     public int MaxAirJumps { get { return maxAirJumps; } }
