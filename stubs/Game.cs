@@ -145,10 +145,11 @@ public class Character : NetworkBehaviour
         Character c = go.AddComponent<Character>();
         c.networkNumber = number;
         c.CharacterSprite = animal;
+        CharacterSpriteLibrary look = CharacterSpriteManager.GetInstance().GetCharacterSprites(animal);
         c.chrRigidBody = go.AddComponent<Rigidbody2D>();
-        go.AddComponent<SpriteRenderer>().sprite = CharacterSpriteManager.GetInstance().GetCharacterSprites(animal).OKCursor;
+        go.AddComponent<SpriteRenderer>().sprite = look.OKCursor;
         c.animator = go.AddComponent<Animator>();
-        c.animator.runtimeAnimatorController = CharacterSpriteManager.GetInstance().GetCharacterSprites(animal).CharacterSpriteOverride;
+        c.animator.runtimeAnimatorController = look.CharacterSpriteOverride;
         c.LowerBodyCollider = c.BodyPart("Lower body", 0.45f);
         c.UpperBodyCollider = c.BodyPart("Upper body", 1.35f);
         return c;
