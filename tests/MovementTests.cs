@@ -6,13 +6,11 @@ namespace UCHClasses.Tests
     /// <summary>Job 6: classes that change how a player moves. Player 2 is the plain animal beside them.</summary>
     public class MovementTests
     {
-        private static Dictionary<int, Player> Last(string output) { List<Dictionary<int, Player>> s = World.States(output); return s[s.Count - 1]; }
-
         [Fact]
         public void MovementClasses_ChangeFallJumpWallRunAndSize()
         {
             // Glider holding jump in the air, against a plain fall.
-            Dictionary<int, Player> p = Last(World.Play("1=Glider", "at 1 0 10;;at 2 5 10;;input 1 jump 1;;input 2 jump 1;;frames 30;;state"));
+            Dictionary<int, Player> p = World.LastState(World.Play("1=Glider", "at 1 0 10;;at 2 5 10;;input 1 jump 1;;input 2 jump 1;;frames 30;;state"));
             Assert.Equal(-3.5f, p[1].VY, 2);
             Assert.True(p[2].VY < -5f);
 
@@ -27,12 +25,12 @@ namespace UCHClasses.Tests
             Assert.True(s[1][3].VY <= 0f);
 
             // Hopper jumps again in the air.
-            p = Last(World.Play("1=Hopper", "input 1 jump 1;;input 2 jump 1;;frames 10;;input 1 jump 0;;input 2 jump 0;;frames 2;;input 1 jump 1;;input 2 jump 1;;frames 2;;state"));
+            p = World.LastState(World.Play("1=Hopper", "input 1 jump 1;;input 2 jump 1;;frames 10;;input 1 jump 0;;input 2 jump 0;;frames 2;;input 1 jump 1;;input 2 jump 1;;frames 2;;state"));
             Assert.True(p[1].VY > 14f);
             Assert.True(p[2].VY < 8f);
 
             // Dwarf and Giant: size and jump height; the dwarf is capped to 0.9 of a body 1.8 high.
-            p = Last(World.Play("1=Dwarf;3=Giant", "frames 10;;input 1 jump 1;;input 2 jump 1;;input 3 jump 1;;frames 20;;state"));
+            p = World.LastState(World.Play("1=Dwarf;3=Giant", "frames 10;;input 1 jump 1;;input 2 jump 1;;input 3 jump 1;;frames 20;;state"));
             Assert.Equal(0.5f, p[1].Scale, 2);
             Assert.Equal(1.3f, p[3].Scale, 2);
             Assert.True(p[1].Y < p[2].Y && p[2].Y < p[3].Y);
@@ -57,10 +55,10 @@ namespace UCHClasses.Tests
         public void StickyTrail_SlowsOthers_NotItsOwnerASliderOrAFireproof()
         {
             string script = "input 1 right 1;;frames 60;;input 1 right 0;;frames 30;;at 2 1 0;;at 3 2 0;;input 2 right 1;;input 3 right 1;;frames 20;;state";
-            Dictionary<int, Player> p = Last(World.Play("1=Sticky;3=Fireproof", script));
+            Dictionary<int, Player> p = World.LastState(World.Play("1=Sticky;3=Fireproof", script));
             Assert.Equal(3.6f, p[2].VX, 2);
             Assert.Equal(8.28f, p[3].VX, 2);
-            p = Last(World.Play("1=Sticky;2=Slider", script));
+            p = World.LastState(World.Play("1=Sticky;2=Slider", script));
             Assert.True(p[2].VX > 3.6f);
             Assert.Equal(3.6f, p[3].VX, 2);
         }

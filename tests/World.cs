@@ -108,6 +108,9 @@ namespace UCHClasses.Tests
             return states;
         }
 
+        /// <summary>The last state print of the output.</summary>
+        internal static Dictionary<int, Player> LastState(string output) { return States(output).Last(); }
+
         internal static int Count(string output, string text)
         {
             return Regex.Matches(output, Regex.Escape(text)).Count;
