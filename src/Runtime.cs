@@ -417,7 +417,7 @@ namespace UCHClasses
 				ClearTrail();
 				StartRound();
 			}
-			else if (to != GameControl.GamePhase.PLAY)
+			else if (to != GameControl.GamePhase.PLACE && to != GameControl.GamePhase.PLAY)
 			{
 				Undisguise();
 			}

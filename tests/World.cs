@@ -59,7 +59,7 @@ namespace UCHClasses.Tests
 
         internal string Run(string script) { return Finish(Start(script)); }
 
-        internal const string NextRound = "phase RESULTS;;frames 1;;phase PICK;;frames 1;;phase PLAY;;frames 1;;";
+        internal const string NextRound = "phase RESULTS;;frames 1;;phase PICK;;frames 1;;phase PLACE;;frames 1;;phase PLAY;;frames 1;;";
 
         internal const string ThreeLocals = "player 1 local keyboard chicken A;;player 2 local pad horse B;;player 3 local pad sheep C;;";
 
