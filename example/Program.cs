@@ -113,6 +113,7 @@ internal static class Program
             case "block":
             {
                 Placeable block = Placeable.Create<Placeable>("Block", new Vector2(F(w[1]), F(w[2])), new Vector2(F(w[3]), F(w[4])), true);
+                if (w.Length > 6) block.surface = (Placeable.Surface)Enum.Parse(typeof(Placeable.Surface), w[6], true);
                 Place(block, w.Length > 5 ? I(w[5]) : 0);
                 break;
             }

@@ -190,14 +190,22 @@ public class Character : NetworkBehaviour
         return col.enabled && !col.isTrigger && col.GetComponentInParent<Character>() == null;
     }
 
-    // The side (-1 or 1) of a wall right beside the body, or 0.
-    private int WallSide()
+    // The side (-1 or 1) of a wall right beside the body, or 0, and the wall's collider.
+    private int WallSide(out Collider2D wall)
     {
         Bounds b = BodyBounds;
         foreach (int side in new[] { -1, 1 })
             foreach (RaycastHit2D hit in Physics2D.RaycastAll(new Vector2(b.center.x, b.center.y), new Vector2(side, 0f), b.size.x / 2f + 0.05f))
-                if (Solid(hit.collider)) return side;
+                if (Solid(hit.collider)) { wall = hit.collider; return side; }
+        wall = null;
         return 0;
+    }
+
+    // The friction modifier of a piece's surface; the floor and plain pieces have none.
+    private static float Friction(Collider2D col)
+    {
+        Placeable piece = col == null ? null : col.GetComponentInParent<Placeable>();
+        return piece == null ? 0f : piece.Friction;
     }
 
     private void fullUpdate()
@@ -215,13 +223,17 @@ public class Character : NetworkBehaviour
         if (Math.Abs(dir) > 0.2f) facing = dir > 0f ? 1 : -1;
         if (Time.time >= impulseUntil)
         {
-            float accel = RunAccel * Math.Max(0f, 1f + (OnGround ? groundFrictionModifier : 0f));
-            v.x = Mathf.MoveTowards(v.x, dir * RunSpeed, accel * dt);
+            // Ice (below 0) takes grip away, so the body gets up to speed and stops more slowly;
+            // honey (above 0) holds it back to a lower top speed.
+            float friction = OnGround ? groundFrictionModifier : 0f;
+            float accel = RunAccel * Math.Max(0f, 1f + Math.Min(friction, 0f));
+            v.x = Mathf.MoveTowards(v.x, dir * RunSpeed / (1f + Math.Max(friction, 0f)), accel * dt);
         }
         v.y -= Gravity * dt;
-        int wall = OnGround || mods.WallJumpsDisabled ? 0 : WallSide();
+        int wall = OnGround || mods.WallJumpsDisabled ? 0 : WallSide(out _);
+        // On a wall of ice the body slides down faster, on honey slower.
         if (wall != 0 && v.y < 0f && (locked || down < 0.5f))
-            v.y = Math.Max(v.y, -(dir * wall > 0.2f ? SlowSlideTerminalVelocity : SlideTerminalVelocity));
+            v.y = Math.Max(v.y, -(dir * wall > 0.2f ? SlowSlideTerminalVelocity : SlideTerminalVelocity) / (1f + wallFrictionModifier));
         v.y = Math.Max(v.y, -FallTerminalVelocity);
         if (jumpDown && !locked)
         {
@@ -234,11 +246,13 @@ public class Character : NetworkBehaviour
         chrRigidBody.velocity = v;
     }
 
-    // After the physics step: the floor at y = 0 and the solid pieces stop the body.
+    // After the physics step: the floor at y = 0 and the solid pieces stop the body, and the
+    // surfaces it stands on and slides on set its friction for the next update.
     private void LateUpdate()
     {
         Vector2 v = chrRigidBody.velocity;
         bool ground = false;
+        float friction = 0f;
         foreach (Collider2D col in Resources.FindObjectsOfTypeAll<Collider2D>())
         {
             if (!Solid(col)) continue;
@@ -251,7 +265,7 @@ public class Character : NetworkBehaviour
             {
                 bool above = me.center.y > it.center.y;
                 transform.position = new Vector3(p.x, p.y + (above ? dy : -dy), p.z);
-                if (above) { ground = true; v.y = Math.Max(v.y, 0f); } else v.y = Math.Min(v.y, 0f);
+                if (above) { ground = true; friction = Friction(col); v.y = Math.Max(v.y, 0f); } else v.y = Math.Min(v.y, 0f);
             }
             else
             {
@@ -268,6 +282,10 @@ public class Character : NetworkBehaviour
         }
         OnGround = ground && v.y <= 0.01f;
         if (OnGround) airJumps = 0;
+        groundFrictionModifier = OnGround ? friction : 0f;
+        Collider2D wall;
+        WallSide(out wall);
+        wallFrictionModifier = Friction(wall);
         chrRigidBody.velocity = v;
     }
 
@@ -365,6 +383,11 @@ public class Placeable : MonoBehaviour
     public int placedByPlayerNumber;
     public bool MarkedForDestruction;
     public bool inDestructible;
+    // What the piece's surface does to the friction of a character on it.
+    public enum Surface { Plain, Ice, Honey }
+    public Surface surface;
+
+    internal float Friction { get { return surface == Surface.Ice ? -0.75f : surface == Surface.Honey ? 1f : 0f; } }
 
     protected virtual void Awake()
     {

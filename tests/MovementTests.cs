@@ -39,6 +39,10 @@ namespace UCHClasses.Tests
             s = World.States(World.Play("1=Slider;3=Grappler", "input 1 right 1;;input 2 right 1;;input 3 right 1;;frames 6;;state;;frames 60;;state"));
             Assert.Equal(3.6f, s[0][1].VX, 2);
             Assert.Equal(8.1f, s[1][3].VX, 2);
+            // Ice holds the plain animal back from its 6.0; the Slider runs as on plain ground.
+            p = World.LastState(World.Play("1=Slider", "block 0 0.5 40 1 0 ice;;at 1 0 1;;at 2 5 1;;frames 10;;input 1 right 1;;input 2 right 1;;frames 6;;state"));
+            Assert.Equal(3.6f, p[1].VX, 2);
+            Assert.True(p[2].VX < 6f);
         }
 
         [Fact]
