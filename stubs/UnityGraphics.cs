@@ -76,7 +76,7 @@ namespace UnityEngine
         {
             string font = style != null && style.font != null ? " font " + style.font.name : "";
             string ink = style != null ? " " + style.normal.textColor : "";
-            Drawn.Add("label " + position + " \"" + text.Replace("\n", "\\n") + "\"" + (color.a < 1f || color.r < 1f ? " shadow" : "") + font + ink);
+            Drawn.Add("label " + position + " \"" + text.Replace("\n", "\\n") + "\"" + font + ink);
         }
 
         public static void DrawTexture(Rect position, Texture image)
@@ -134,15 +134,13 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private Color[] pixels;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { Resize(width, height); }
 
-        internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
+        internal void Resize(int w, int h) { width = w; height = h; }
 
-        public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
+        public void SetPixel(int x, int y, Color c) { }
 
         public void Apply() { }
     }
@@ -257,6 +255,5 @@ namespace UnityEngine.UI
     public class Text : Behaviour
     {
         public Font font;
-        public string text = "";
     }
 }

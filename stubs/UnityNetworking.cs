@@ -73,7 +73,6 @@ namespace UnityEngine.Networking
     public class NetworkConnection
     {
         public int hostId;
-        public int connectionId;
         internal TcpClient socket;
         // Where messages sent on a local connection arrive.
         internal Action<short, byte[]> local;
@@ -144,7 +143,6 @@ namespace UnityEngine.Networking
         private static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
         private static readonly List<NetworkConnection> links = new List<NetworkConnection>();
         private static TcpListener listener;
-        private static int nextConnection;
 
         public static bool active { get; private set; }
         public static ReadOnlyCollection<NetworkConnection> connections { get { return links.AsReadOnly(); } }
@@ -175,7 +173,7 @@ namespace UnityEngine.Networking
                     {
                         TcpClient socket = listener.AcceptTcpClient();
                         socket.NoDelay = true;
-                        NetworkConnection conn = new NetworkConnection { hostId = 0, connectionId = Interlocked.Increment(ref nextConnection), socket = socket };
+                        NetworkConnection conn = new NetworkConnection { hostId = 0, socket = socket };
                         Dispatch.Inbox.Enqueue(() => links.Add(conn));
                         conn.ReadLoop(Receive);
                     }

@@ -11,15 +11,13 @@ namespace UnityEngine
     {
         public bool isTrigger;
         public Vector2 size = new Vector2(1f, 1f);
-        public Vector2 offset;
 
         public Bounds bounds
         {
             get
             {
                 Vector3 s = transform.lossyScale;
-                Vector3 c = transform.position + new Vector3(offset.x * s.x, offset.y * s.y, 0f);
-                return new Bounds(c, new Vector3(Math.Abs(size.x * s.x), Math.Abs(size.y * s.y), 0f));
+                return new Bounds(transform.position, new Vector3(Math.Abs(size.x * s.x), Math.Abs(size.y * s.y), 0f));
             }
         }
 

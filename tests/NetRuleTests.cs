@@ -10,8 +10,8 @@ using Xunit;
 namespace UCHClasses.Tests
 {
     /// <summary>
-    /// The host side in the test: a bare UNET server that broadcasts as the host's ClassNet does,
-    /// and the plug-in's ClassNet as a client joined through the stand-in on loopback.
+    /// The plug-in's ClassNet as a client joined to a bare UNET server on loopback; the test hands
+    /// it the host's broadcast messages itself, through ClassNet's own handlers.
     /// </summary>
     [Collection("Online")]
     public class NetRuleTests
