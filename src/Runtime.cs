@@ -1021,6 +1021,7 @@ namespace UCHClasses
 			while (Time.unscaledTime < slowMoUntil)
 			{
 				// a paused game is left paused
+				// While SlowMoActive, the patched GameSpeed getter gives half the game speed.
 				if (Time.timeScale > 0f) Time.timeScale = Modifiers.GetInstance().GameSpeed;
 				yield return null;
 			}
