@@ -935,10 +935,8 @@ namespace UCHClasses
 		internal static bool IsLeader(int number)
 		{
 			int mine, low, high;
-			// The totals come back as (mine, lowest, highest) but are bound here as (mine, high,
-			// low), so low holds the highest other total; the test passes only when this player is
-			// above every other player.
-			return Totals(number, out mine, out high, out low) && mine > low;
+			// The test passes only when this player is above every other player.
+			return Totals(number, out mine, out low, out high) && mine > high;
 		}
 
 		// Renderers hidden and sprites faded for Stealth pieces, with their original colours.
