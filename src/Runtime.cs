@@ -86,7 +86,7 @@ namespace UCHClasses
 
 		// Round count and the first player to finish this round.
 		internal static int Round { get; private set; }
-		private static GameControl controller2;
+		private static GameControl signsController;
 		private static int roundWinner;
 
 		/// <summary>
@@ -252,7 +252,7 @@ namespace UCHClasses
 		private static void UpdateSigns(Character c, List<Character> players)
 		{
 			var wanted = new List<string>();
-			if (Classes.Active && controller2 != null && Classes.Alive(c))
+			if (Classes.Active && signsController != null && Classes.Alive(c))
 			{
 				PlayerState s = Classes.State(c.networkNumber);
 				if (s.Class == ClassId.Tank && !s.TankUsed) wanted.Add("armour");
@@ -390,10 +390,10 @@ namespace UCHClasses
 			}
 			else
 			{
-				var now = game.Phase;
+				var current = game.Phase;
 				// OnPhaseChanged runs before phase is updated, so it sees the phase being entered
 				// exactly once.
-				if (now != phase) { OnPhaseChanged(now); phase = now; }
+				if (current != phase) { OnPhaseChanged(current); phase = current; }
 				// abilities answer only the phases where the players run
 				AbilitiesAllowed = phase == GameControl.GamePhase.PICK || phase == GameControl.GamePhase.PLAY;
 			}
@@ -488,10 +488,10 @@ namespace UCHClasses
 				// Round and network numbers are the same on every client, so every client picks
 				// the same animal. With three others sorted by number, Round 2 and player 4 pick
 				// others[6 % 3], the first of them.
-				Character as_ = others[(Round + c.networkNumber) % others.Count];
-				SetLook(c, as_.CharacterSprite);
+				Character lookalike = others[(Round + c.networkNumber) % others.Count];
+				SetLook(c, lookalike.CharacterSprite);
 				disguised.Add(c);
-				Plugin.LogVerbose(string.Format("[Class] Player {0} looks like a {1} this round", c.networkNumber, as_.CharacterSprite));
+				Plugin.LogVerbose(string.Format("[Class] Player {0} looks like a {1} this round", c.networkNumber, lookalike.CharacterSprite));
 			}
 		}
 
@@ -593,16 +593,15 @@ namespace UCHClasses
 				// blast for its own players.
 				if (!Classes.IsLocal(c) || !c.hasAuthority || !Classes.Alive(c)) continue;
 				if (Vector2.Distance(c.transform.position, pos) > radius) continue;
-				// another Demolitionist that has not exploded yet, or is counting down, joins in
-				var helper = Classes.State(c.networkNumber);
+				var caught = Classes.State(c.networkNumber);
 				// A Demolitionist that has not used its blast, or has one counting down, is set
 				// off now; marking it used and clearing the countdown means it chains only once.
-				if (c.networkNumber != source && helper.Class == ClassId.Demolitionist)
+				if (c.networkNumber != source && caught.Class == ClassId.Demolitionist)
 				{
-					if (!helper.UsedThisRound || helper.ExplodeAt > 0f)
+					if (!caught.UsedThisRound || caught.ExplodeAt > 0f)
 					{
-						helper.UsedThisRound = true;
-						helper.ExplodeAt = 0f;
+						caught.UsedThisRound = true;
+						caught.ExplodeAt = 0f;
 						dying.Add(c);
 					}
 				}
@@ -708,7 +707,7 @@ namespace UCHClasses
 
 				// The signs read the controller from this static copy, since UpdateSigns is
 				// static.
-				controller2 = controller;
+				signsController = controller;
 				UpdateSigns(c, players);
 				// A new point is only laid once the player has moved TrailStep (0.45) from the
 				// last one, so standing still lays no more points.
@@ -860,10 +859,10 @@ namespace UCHClasses
 		private static void ApplyScale(Character c, ClassId cls)
 		{
 			float factor = cls == ClassId.Giant ? 1.3f : (cls == ClassId.Dwarf ? 0.72f : 1f);
-			int instance = c.GetInstanceID();
+			int id = c.GetInstanceID();
 			// Classes without a size change leave the scale alone, unless this character was
 			// scaled before and has to be put back once.
-			if (factor == 1f && !scaled.Contains(instance)) return;
+			if (factor == 1f && !scaled.Contains(id)) return;
 
 			float world = Modifiers.GetInstance().CharacterScale;
 			float scale = world * factor;
@@ -878,16 +877,16 @@ namespace UCHClasses
 					// Only the largest reading is kept, because readings taken while already
 					// shrunk or crouched come out smaller and would shrink the dwarf further each
 					// scan.
-					if (!heightPerScale.ContainsKey(instance) || per > heightPerScale[instance])
+					if (!heightPerScale.ContainsKey(id) || per > heightPerScale[id])
 					{
-						heightPerScale[instance] = per;
+						heightPerScale[id] = per;
 						Plugin.LogVerbose(string.Format(
 							"[Class] Dwarf {0}: body is {1:F2} blocks tall per unit of scale, scale becomes {2:F2}",
 							c.networkNumber, per, Mathf.Min(scale, DwarfHeight / per)));
 					}
 				}
 				float remembered;
-				if (heightPerScale.TryGetValue(instance, out remembered) && remembered > 0.01f)
+				if (heightPerScale.TryGetValue(id, out remembered) && remembered > 0.01f)
 					scale = Mathf.Min(scale, DwarfHeight / remembered);
 			}
 
@@ -896,8 +895,8 @@ namespace UCHClasses
 			if (Mathf.Abs(c.transform.localScale.x - scale) > 0.001f)
 				c.transform.localScale = new Vector3(scale, scale, scale);
 			// The mark is dropped only after the scale has been put back to the match's scale.
-			if (factor == 1f) scaled.Remove(instance);
-			else scaled.Add(instance);
+			if (factor == 1f) scaled.Remove(id);
+			else scaled.Add(id);
 		}
 
 		// Total points, for the underdog check. False when a total cannot be had.
