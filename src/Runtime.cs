@@ -6,7 +6,6 @@ using GameEvent;
 using HarmonyLib;
 using UnityEngine;
 
-#pragma warning disable CS0109
 namespace UCHClasses
 {
 	/// <summary>
@@ -175,8 +174,7 @@ namespace UCHClasses
 			obj.transform.SetParent(c.transform, false);
 			obj.transform.localScale = drawn ? new Vector3(1.5f, 1.5f, 1f) : new Vector3(0.28f, 1.5f, 1f);
 			obj.transform.localPosition = new Vector3(0.6f * c.FlipSpriteX, 0f, 0f);
-			var flat = obj.GetComponent<SpriteRenderer>();
-			flat.sortingOrder += 2;
+			obj.GetComponent<SpriteRenderer>().sortingOrder += 2;
 			shields[number] = obj;
 		}
 
@@ -233,9 +231,9 @@ namespace UCHClasses
 			if (c == null || Visuals.Art(artName) == null) return;
 			var obj = Visuals.Dot(c, c.transform.position + offset, Color.white, size, artName);
 			obj.transform.SetParent(c.transform, true);
-			var flat = obj.GetComponent<SpriteRenderer>();
-			flat.flipX = flip;
-			flat.sortingOrder += 2;
+			var sprite = obj.GetComponent<SpriteRenderer>();
+			sprite.flipX = flip;
+			sprite.sortingOrder += 2;
 			UnityEngine.Object.Destroy(obj, seconds);
 		}
 
@@ -294,8 +292,7 @@ namespace UCHClasses
 				float x = (i - (wanted.Count - 1) / 2f) * 0.46f;
 				var obj = Visuals.Dot(c, c.transform.position + new Vector3(x, 1.35f, 0f), Color.white, 0.42f, wanted[i]);
 				obj.transform.SetParent(c.transform, true);
-				var flat = obj.GetComponent<SpriteRenderer>();
-				flat.sortingOrder += 3;
+				obj.GetComponent<SpriteRenderer>().sortingOrder += 3;
 				ours.Objects.Add(obj);
 			}
 		}
@@ -546,8 +543,7 @@ namespace UCHClasses
 			var obj = Visuals.Dot(c, c.transform.position + new Vector3(0f, 1.1f, 0f),
 				new Color(1f, 0.2f, 0.1f, 0.95f), Visuals.Art("fuse") != null ? 0.8f : 0.45f, "fuse");
 			obj.transform.SetParent(c.transform, true);
-			var flat = obj.GetComponent<SpriteRenderer>();
-			flat.sortingOrder += 3;
+			obj.GetComponent<SpriteRenderer>().sortingOrder += 3;
 			UnityEngine.Object.Destroy(obj, seconds);
 		}
 
@@ -582,8 +578,7 @@ namespace UCHClasses
 		internal static void Explode(int source, Vector2 pos, float radius)
 		{
 			var boom = Visuals.Dot(Classes.Find(source), pos, new Color(1f, 0.55f, 0.1f, 0.6f), radius * 2f, "explosion");
-			var flat = boom.GetComponent<SpriteRenderer>();
-			flat.sortingOrder += 3;
+			boom.GetComponent<SpriteRenderer>().sortingOrder += 3;
 			UnityEngine.Object.Destroy(boom, 0.35f);
 
 			var dying = new List<Character>();
