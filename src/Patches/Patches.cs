@@ -372,7 +372,7 @@ namespace UCHClasses.Patches
                     bool trapper = causedByPlayerNumber > 0 && Classes.Of(causedByPlayerNumber) == ClassId.Trapper;
                     // A ClassBomb is always blocked. The cause that last killed this player is
                     // blocked too, unless a Trapper causes it.
-                    if (cause == "ClassBomb" || (!trapper && !string.IsNullOrEmpty(st.ImmuneCause) && st.ImmuneCause == cause))
+                    if (cause == Runtime.BombCause || (!trapper && !string.IsNullOrEmpty(st.ImmuneCause) && st.ImmuneCause == cause))
                     {
                         self.StartInvincibleTimer(0.4f);
                         return false;
@@ -497,7 +497,7 @@ namespace UCHClasses.Patches
 
             int n = pointBlock.playerNumber;
             // Demolitionists get kill points only from their bombs.
-            if (Classes.Of(n) == ClassId.Demolitionist && Character_setupDeath_Patch.Cause != "ClassBomb")
+            if (Classes.Of(n) == ClassId.Demolitionist && Character_setupDeath_Patch.Cause != Runtime.BombCause)
             {
                 __result = false;
                 return false;
