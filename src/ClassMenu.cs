@@ -307,21 +307,20 @@ namespace UCHClasses
             Rect area = new Rect((Screen.width - w) / 2f, Mathf.Max(0f, (Screen.height - h) / 2f), w, h);
             if (tex) PanelSkin.Draw(area);
             else Fill(area, new Color(0.08f, 0.09f, 0.12f, 0.95f));
-            // Despite the name, right is the inner width, not an x coordinate.
-            float left = area.x + pad, right = w - pad * 2, y = area.y + pad;
+            float left = area.x + pad, innerW = w - pad * 2, y = area.y + pad;
 
-            GUI.Label(new Rect(left, y, right, 40f * scale), picking ? "CHOOSE YOUR CLASS" : "CLASSES", title);
+            GUI.Label(new Rect(left, y, innerW, 40f * scale), picking ? "CHOOSE YOUR CLASS" : "CLASSES", title);
             if (picking)
-                GUI.Label(new Rect(left, y, right, 40f * scale),
+                GUI.Label(new Rect(left, y, innerW, 40f * scale),
                     "The match starts when everyone is ready, or in "
                         + Mathf.CeilToInt(Runtime.SelectTimeLeft) + " s", hintRight);
             y += 50f * scale;
 
             // Each local player as a chip in their seat colour with their choice.
-            if (locals.Count == 0) GUI.Label(new Rect(left, y, right, 40f * scale), "No local player yet.", body);
+            if (locals.Count == 0) GUI.Label(new Rect(left, y, innerW, 40f * scale), "No local player yet.", body);
             // Chips share the width evenly, each at most 300 units wide; Max(1, ...) guards the
             // division when there are no locals.
-            float chipW = Mathf.Min(300f * scale, right / Mathf.Max(1, locals.Count));
+            float chipW = Mathf.Min(300f * scale, innerW / Mathf.Max(1, locals.Count));
             for (int i = 0; i < locals.Count; i++)
             {
                 PlayerState ps = Classes.State(locals[i].networkNumber);
@@ -343,7 +342,7 @@ namespace UCHClasses
             // The most recently active pointer; with a tie the first one stays.
             foreach (Pointer p in pointers) if (focus == null || p.LastActive > focus.LastActive) focus = p;
             ClassInfo focused = null;
-            float colW = right / Columns;
+            float colW = innerW / Columns;
             for (int i = 0; i < ClassDefs.All.Count; i++)
             {
                 ClassInfo ci = ClassDefs.All[i];
@@ -399,7 +398,7 @@ namespace UCHClasses
                 Sprite pic = info.Id == ClassId.None ? null : Visuals.Art("icon_" + info.Id.ToString().ToLowerInvariant());
                 float indent = 0f;
                 if (pic != null) { indent = 92f * scale; GUI.DrawTexture(new Rect(left, y - 4f * scale, 84f * scale, 84f * scale), pic.texture, ScaleMode.ScaleToFit, true); }
-                GUI.Label(new Rect(left + indent, y, right - indent, 84f * scale), text, body);
+                GUI.Label(new Rect(left + indent, y, innerW - indent, 84f * scale), text, body);
             }
             y += 84f * scale;
 
@@ -452,7 +451,7 @@ namespace UCHClasses
                 others.Add(Classes.DisplayName(c) + ": " + ClassDefs.Get(ps.Class).Name + (picking && ps.Confirmed ? " (ready)" : ""));
             }
             if (others.Count > 0)
-                GUI.Label(new Rect(bx + 10f * scale, y, left + right - bx - 10f * scale, 44f * scale),
+                GUI.Label(new Rect(bx + 10f * scale, y, left + innerW - bx - 10f * scale, 44f * scale),
                     string.Join("   ", others.ToArray()), hint);
             y += 56f * scale;
 
@@ -460,7 +459,7 @@ namespace UCHClasses
                 : pointers.Count < locals.Count ? "A player without a controller has no pointer here."
                 : "Stick or mouse moves your pointer, jump or click picks.  Ability button in the run: "
                   + Plugin.AbilityKey.Value + " or R1.";
-            GUI.Label(new Rect(left, y, right, 24f * scale), tip, hint);
+            GUI.Label(new Rect(left, y, innerW, 24f * scale), tip, hint);
 
             // Last, so a pointer is never hidden behind the panel.
             foreach (Pointer p in pointers) { DrawPointer(p, scale); p.Click = false; }
