@@ -4,10 +4,8 @@
 // Facing, DisplayName, Active), sets and confirms a class
 // and remembers the choice per local player number (SetLocal,
 // RestoreSaved).
-using System;
 using System.Collections.Generic;
 using System.Text;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 namespace UCHClasses
@@ -69,9 +67,6 @@ namespace UCHClasses
             PlayerState s;
             return states.TryGetValue(number, out s) ? s.Class : ClassId.None;
         }
-
-        // Same, looking a player up by their number.
-        internal static ClassId OfNumber(int number) { return Of(number); }
 
         internal static ClassId Of(Character c)
         {

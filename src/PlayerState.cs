@@ -4,8 +4,6 @@
 // round, a chosen mark, a treasure - plus the per-round ability
 // timers; ResetRound puts the per-round state back and
 // ResetMatch all of it for the new match.
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 namespace UCHClasses
 {
@@ -60,7 +58,6 @@ namespace UCHClasses
         /// match.
         /// </summary>
         public int CatLives = 3;            // Cat: extra lives this match
-        public PlayerState() { }
         /// <summary>
         /// Leaves Class, Chosen, Confirmed, CatLives, ImmuneCause, Mark and LastWreckRound alone;
         /// those last a whole match.
