@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Logging;
 using Steamworks;
 using UnityEngine;
 using UnityEngine.Networking;

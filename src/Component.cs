@@ -1,6 +1,3 @@
-using UnityEngine;
-using UnityEngine.Networking;
-
 namespace UCHClasses
 {
     /// <summary>

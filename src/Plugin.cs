@@ -72,7 +72,7 @@ namespace UCHClasses
             gameObject.AddComponent<ClassMenu>();
 
             int patched = 0;
-            foreach (System.Reflection.MethodBase m in harmony.GetPatchedMethods())
+            foreach (MethodBase m in harmony.GetPatchedMethods())
             {
                 patched++;
             }

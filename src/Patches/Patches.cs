@@ -1,8 +1,6 @@
 using System;
-using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace UCHClasses.Patches
 {
