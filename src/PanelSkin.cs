@@ -131,6 +131,8 @@ namespace UCHClasses
                   x2 = Mathf.Round(box.xMax - cSize), x3 = Mathf.Round(box.xMax);
             float y0 = Mathf.Round(box.y), y1 = Mathf.Round(box.y + cSize),
                   y2 = Mathf.Round(box.yMax - cSize), y3 = Mathf.Round(box.yMax);
+            float[] X = { x0, x1, x2, x3 };
+            float[] Y = { y0, y1, y2, y3 };
             float[] U = { 0f, uSide, 1f - uSide, 1f };       // texture coords are bottom-left based
             float[] V = { 1f, 1f - vSide, vSide, 0f };
 
@@ -138,8 +140,7 @@ namespace UCHClasses
             {
                 for (int col = 0; col < 3; col++)
                 {
-                    Rect dr = Rect.MinMaxRect(new[] { x0, x1, x2, x3 }[col], new[] { y0, y1, y2, y3 }[row],
-                                              new[] { x0, x1, x2, x3 }[col + 1], new[] { y0, y1, y2, y3 }[row + 1]);
+                    Rect dr = Rect.MinMaxRect(X[col], Y[row], X[col + 1], Y[row + 1]);
                     if (dr.width <= 0f || dr.height <= 0f) continue;
                     Rect sr = new Rect(U[col], V[row + 1], U[col + 1] - U[col], V[row] - V[row + 1]);
                     GUI.DrawTextureWithTexCoords(dr, t, sr, true);
