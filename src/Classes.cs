@@ -1,5 +1,5 @@
-// The local, single player side - namespace UCHClasses.
-// It keeps the status of every player (States dictionary)
+// The local, single player side.
+// It keeps the status of every player (the states dictionary)
 // and answers questions about them (Of, Animator, Body,
 // Facing, DisplayName, Active), sets and confirms a class
 // and remembers the choice per local player number (SetLocal,

@@ -1,4 +1,4 @@
-// Structures: what is shared for a whole player. PlayerState
+// What is shared for a whole player. PlayerState
 // holds what is known about one player for the match - their
 // class, the lives of the Cat, the last cause that ended their
 // round, a chosen mark, a treasure - plus the per-round ability
